@@ -13,6 +13,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // Created once the window is shown: MainViewModel may ask to resume a batch at once, and
+        // that dialog needs a shown window as its owner.
+        Loaded += (_, __) => DataContext = new MainViewModel();
     }
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)

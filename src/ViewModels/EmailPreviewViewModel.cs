@@ -35,6 +35,8 @@ namespace MboxToPDF.ViewModels
             {
                 SetProperty(ref _currentEmail, value);
                 OnPropertyChanged(nameof(HasEmail));
+                StarEmailCommand.RaiseCanExecuteChanged();
+                MoreActionsCommand.RaiseCanExecuteChanged();
                 // Changing the email drops the previous email's PDF and any print temp file, so
                 // Download and Print can't act on a stale conversion.
                 ClearPdfState();

@@ -223,7 +223,7 @@ namespace MboxToPDF.ViewModels
 
             // Passing the checkpoint lets the conversion continue from its recorded progress
             // instead of starting over.
-            await Convert.ConvertAllEmailsAsync(checkpoint: cp);
+            await Convert.ConvertAllEmailsAsync(resumeFrom: cp);
         }
 
         private async void HandleAddMboxFileAsync()
@@ -253,7 +253,7 @@ namespace MboxToPDF.ViewModels
                     "Unsupported file",
                     MessageBoxButton.OK,
                     MessageBoxImage.Hand,
-                    rethrow: true);
+                    redChrome: true);
                 return;
             }
 

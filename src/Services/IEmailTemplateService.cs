@@ -1,0 +1,9 @@
+using MboxToPDF.Models;
+
+namespace MboxToPDF.Services
+{
+    public interface IEmailTemplateService
+    {
+        string Apply(EmailItem email, string normalizedBodyHtml);
+    }
+}

@@ -1,0 +1,7 @@
+namespace MboxToPDF.Services
+{
+    public interface IHtmlNormalizerService
+    {
+        string Normalize(string rawHtml);
+    }
+}
