@@ -162,8 +162,10 @@ namespace MboxToPDF.Services {
             int idx = json.IndexOf(pat, StringComparison.Ordinal);
             if (idx < 0) return null;
             idx += pat.Length;
-            int end = json.IndexOf('"', idx);
-            return end < 0 ? null : Unesc(json.Substring(idx, end - idx));
+            // The value ends at the first quote that Esc did not escape.
+            int end = idx;
+            while (end < json.Length && json[end] != '"') end += json[end] == '\\' ? 2 : 1;
+            return end >= json.Length ? null : Unesc(json.Substring(idx, end - idx));
         }
 
         /// <summary>

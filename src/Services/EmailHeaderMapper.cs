@@ -23,7 +23,7 @@ namespace MboxToPDF.Services {
             var senderEmail    = senderMailbox?.Address ?? string.Empty;
             // Falls back to the address when the display name is missing, so the name is never
             // null. Both are empty when there is no From mailbox.
-            var senderName     = senderMailbox?.Name ?? senderEmail;
+            var senderName     = string.IsNullOrEmpty(senderMailbox?.Name) ? senderEmail : senderMailbox.Name;
             var recipientMailbox = message.To?.Mailboxes?.FirstOrDefault();
             var ccMailbox      = message.Cc?.Mailboxes?.FirstOrDefault();
             DateTime sentDate;
@@ -59,7 +59,7 @@ namespace MboxToPDF.Services {
         public static EmailItem Map(MimeMessage message, string sourceFilePath, string detectedFormat) {
             var senderMailbox = message.From?.Mailboxes?.FirstOrDefault();
             var senderEmail   = senderMailbox?.Address ?? string.Empty;
-            var senderName    = senderMailbox?.Name ?? senderEmail;
+            var senderName    = string.IsNullOrEmpty(senderMailbox?.Name) ? senderEmail : senderMailbox.Name;
 
             var recipientMailbox = message.To?.Mailboxes?.FirstOrDefault();
             var ccMailbox        = message.Cc?.Mailboxes?.FirstOrDefault();
