@@ -1,0 +1,9 @@
+using PdfSharpCore.Pdf;
+
+namespace MboxToPDF.Services
+{
+    public interface IWatermarkService
+    {
+        void Apply(PdfDocument document);
+    }
+}
