@@ -1,4 +1,6 @@
+using MboxToPDF.Services;
 using MboxToPDF.ViewModels.Base;
+using MboxToPDF.Views.Dialogs;
 using System.Diagnostics;
 
 namespace MboxToPDF.ViewModels
@@ -47,9 +49,13 @@ namespace MboxToPDF.ViewModels
 
         public LicenseViewModel()
         {
-            ActivateLicenseCommand = new RelayCommand(() => { });
+            ActivateLicenseCommand = new RelayCommand(ActivateLicense);
 
-            DeactivateLicenseCommand = new RelayCommand(() => { });
+            DeactivateLicenseCommand = new RelayCommand(() =>
+            {
+                IsActivated = false;
+                LicenseKey = string.Empty;
+            });
 
             // Any failure to launch the browser is swallowed, so the button simply does nothing.
             BuyLicenseCommand = new RelayCommand(() =>
@@ -63,6 +69,24 @@ namespace MboxToPDF.ViewModels
                 }
                 catch { }
             });
+        }
+
+        /// <summary>
+        /// Only the licence server can activate a key; a refusal leaves IsActivated false, so the
+        /// free quota stays in force.
+        /// </summary>
+        private void ActivateLicense()
+        {
+            if (string.IsNullOrWhiteSpace(LicenseKey))
+            {
+                AppDialog.ShowWarning("Please enter your licence key.", "Licence");
+                return;
+            }
+
+            if (LicenseServerClient.TryActivate(LicenseKey.Trim(), out var message))
+                IsActivated = true;
+            else
+                AppDialog.ShowError("Activation failed:\n\n" + message, "Licence");
         }
     }
 }
