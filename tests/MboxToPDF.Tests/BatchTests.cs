@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using MboxToPDF.Services;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MboxToPDF.Tests
@@ -9,12 +10,12 @@ namespace MboxToPDF.Tests
     public class BatchTests
     {
         [Fact]
-        public void LoadBodyBatchAsync_loads_only_the_given_messages()
+        public async Task LoadBodyBatchAsync_loads_only_the_given_messages()
         {
             var path = TestArchive.WriteMixed();
             var emails = TestArchive.Parse(path).Emails;
 
-            new MboxParserService().LoadBodyBatchAsync(path, new[] { emails[0], emails[2] }).GetAwaiter().GetResult();
+            await new MboxParserService().LoadBodyBatchAsync(path, new[] { emails[0], emails[2] });
 
             Assert.True(emails[0].IsBodyLoaded);
             Assert.False(emails[1].IsBodyLoaded);

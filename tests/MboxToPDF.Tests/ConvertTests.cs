@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using MboxToPDF.Models;
 using MboxToPDF.Services;
 using Xunit;
@@ -20,12 +21,12 @@ namespace MboxToPDF.Tests
 
         private const string Watermark = "Converted by MBOX to PDF Converter";
 
-        private static (string Path, ParseResult Result) LoadMixed()
+        private static async Task<ParseResult> LoadMixed()
         {
             var path = TestArchive.WriteMixed();
             var result = TestArchive.Parse(path);
-            new MboxParserService().LoadBodyBatchAsync(path, result.Emails).GetAwaiter().GetResult();
-            return (path, result);
+            await new MboxParserService().LoadBodyBatchAsync(path, result.Emails);
+            return result;
         }
 
         private static string[] PageTexts(byte[] pdf)
@@ -37,15 +38,15 @@ namespace MboxToPDF.Tests
         }
 
         [Fact]
-        public void ConvertEmailToPdfAsync_writes_named_watermarked_pdfs_without_active_content()
+        public async Task ConvertEmailToPdfAsync_writes_named_watermarked_pdfs_without_active_content()
         {
             Assert.True(Service.IsNativeDllAvailable);
-            var (_, result) = LoadMixed();
+            var result = await LoadMixed();
             var outDir = Path.Combine(TestArchive.NewFolder("out"), "inbox");
             var html = result.Find("Your order");
             var plain = result.Find("Plain note");
 
-            var first = Service.ConvertEmailToPdfAsync(html, outDir, "Subject + Date (dd-mm-yyyy)", false).GetAwaiter().GetResult();
+            var first = await Service.ConvertEmailToPdfAsync(html, outDir, "Subject + Date (dd-mm-yyyy)", false);
             Assert.True(first.Success, first.ErrorMessage);
             Assert.Equal(Path.Combine(outDir, "Your order 02-01-2024.pdf"), first.PdfFilePath);
             Assert.Equal(File.ReadAllBytes(first.PdfFilePath), first.PdfBytes);
@@ -57,27 +58,27 @@ namespace MboxToPDF.Tests
             using (var doc = PigDocument.Open(first.PdfBytes))
                 Assert.Empty(doc.GetPages().SelectMany(p => p.GetImages()));
 
-            var again = Service.ConvertEmailToPdfAsync(html, outDir, "Custom", false).GetAwaiter().GetResult();
+            var again = await Service.ConvertEmailToPdfAsync(html, outDir, "Custom", false);
             Assert.Equal(Path.Combine(outDir, "Your order 02-01-2024 (1).pdf"), again.PdfFilePath);
 
-            var byDate = Service.ConvertEmailToPdfAsync(plain, outDir, "Date (dd-mm-yyyy)+ Subject ", false).GetAwaiter().GetResult();
+            var byDate = await Service.ConvertEmailToPdfAsync(plain, outDir, "Date (dd-mm-yyyy)+ Subject ", false);
             Assert.Equal("01-01-2024 Plain note.pdf", Path.GetFileName(byDate.PdfFilePath));
             var plainText = string.Join(" ", PageTexts(byDate.PdfBytes));
             Assert.Contains("Line two <b>not bold</b>", plainText);
 
             plain.Subject = "Re: a/b: \"c\"?";
-            var bySender = Service.ConvertEmailToPdfAsync(plain, outDir, "Sender + Subject", false).GetAwaiter().GetResult();
+            var bySender = await Service.ConvertEmailToPdfAsync(plain, outDir, "Sender + Subject", false);
             Assert.Equal("Alice Smith - Re_ a_b_ _c__.pdf", Path.GetFileName(bySender.PdfFilePath));
         }
 
         [Fact]
-        public void Attachments_are_embedded_under_their_names_when_asked()
+        public async Task Attachments_are_embedded_under_their_names_when_asked()
         {
-            var (_, result) = LoadMixed();
+            var result = await LoadMixed();
             var files = result.Find("Files");
             files.Attachments.Add(new EmailAttachment { FileName = "notes.txt", ContentType = "text/plain", ContentBytes = new byte[] { 65 } });
 
-            var converted = Service.ConvertEmailToPdfAsync(files, TestArchive.NewFolder("out"), "Custom", true).GetAwaiter().GetResult();
+            var converted = await Service.ConvertEmailToPdfAsync(files, TestArchive.NewFolder("out"), "Custom", true);
 
             Assert.True(converted.Success, converted.ErrorMessage);
             using var doc = PigDocument.Open(converted.PdfBytes);
@@ -89,12 +90,12 @@ namespace MboxToPDF.Tests
         }
 
         [Fact]
-        public void Merge_keeps_the_pages_of_each_message_in_order_and_watermarks_once()
+        public async Task Merge_keeps_the_pages_of_each_message_in_order_and_watermarks_once()
         {
-            var (_, result) = LoadMixed();
-            var raws = new[] { result.Find("Plain note"), result.Find("Your order") }
-                .Select(e => Service.ConvertEmailToRawBytesAsync(e, CancellationToken.None).GetAwaiter().GetResult())
-                .ToList();
+            var result = await LoadMixed();
+            var raws = new List<PdfConversionResult>();
+            foreach (var email in new[] { result.Find("Plain note"), result.Find("Your order") })
+                raws.Add(await Service.ConvertEmailToRawBytesAsync(email, CancellationToken.None));
             Assert.All(raws, r => Assert.True(r.Success, r.ErrorMessage));
             Assert.DoesNotContain(Watermark, string.Join(" ", PageTexts(raws[0].PdfBytes)));
 
@@ -107,21 +108,20 @@ namespace MboxToPDF.Tests
         }
 
         [Fact]
-        public void A_folder_that_cannot_be_written_and_a_cancelled_conversion_are_reported()
+        public async Task A_folder_that_cannot_be_written_and_a_cancelled_conversion_are_reported()
         {
-            var (_, result) = LoadMixed();
+            var result = await LoadMixed();
             var blocker = Path.Combine(TestArchive.NewFolder("out"), "file");
             File.WriteAllText(blocker, "not a folder");
 
-            var failed = Service.ConvertEmailToPdfAsync(result.Find("Plain note"), Path.Combine(blocker, "inbox"), "Custom", false)
-                .GetAwaiter().GetResult();
+            var failed = await Service.ConvertEmailToPdfAsync(result.Find("Plain note"), Path.Combine(blocker, "inbox"), "Custom", false);
 
             Assert.False(failed.Success);
             Assert.Equal(result.Find("Plain note").Id, failed.EmailId);
             Assert.False(string.IsNullOrEmpty(failed.ErrorMessage));
 
-            Assert.ThrowsAny<OperationCanceledException>(() => Service
-                .ConvertEmailToRawBytesAsync(result.Find("Plain note"), new CancellationToken(true)).GetAwaiter().GetResult());
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Service
+                .ConvertEmailToRawBytesAsync(result.Find("Plain note"), new CancellationToken(true)));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using MboxToPDF.Models;
 using MboxToPDF.Services;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MboxToPDF.Tests
@@ -11,7 +12,7 @@ namespace MboxToPDF.Tests
     public class PreviewTests
     {
         [Fact]
-        public void LoadEmailBodyAsync_fills_text_html_attachments_and_raw_headers()
+        public async Task LoadEmailBodyAsync_fills_text_html_attachments_and_raw_headers()
         {
             var path = TestArchive.WriteMixed();
             var result = TestArchive.Parse(path);
@@ -23,7 +24,7 @@ namespace MboxToPDF.Tests
             Assert.True(files.HasAttachments);
             Assert.Equal(3, files.AttachmentCount);
             foreach (var email in new[] { plain, html, files })
-                parser.LoadEmailBodyAsync(path, email).GetAwaiter().GetResult();
+                await parser.LoadEmailBodyAsync(path, email);
 
             Assert.True(plain.IsBodyLoaded);
             Assert.Equal("Line one\nLine two <b>not bold</b>", plain.Body);
@@ -74,11 +75,11 @@ namespace MboxToPDF.Tests
         }
 
         [Fact]
-        public void AttachmentPreview_shows_images_and_text_refuses_other_kinds_and_saves_bytes()
+        public async Task AttachmentPreview_shows_images_and_text_refuses_other_kinds_and_saves_bytes()
         {
             var path = TestArchive.WriteMixed();
             var email = TestArchive.Parse(path).Find("Files");
-            new MboxParserService().LoadEmailBodyAsync(path, email).GetAwaiter().GetResult();
+            await new MboxParserService().LoadEmailBodyAsync(path, email);
             var service = new AttachmentPreviewService();
 
             var image = service.CreatePreview(email.Attachments[0]);
