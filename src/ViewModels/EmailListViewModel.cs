@@ -50,7 +50,7 @@ namespace MboxToPDF.ViewModels
         /// <summary>Every message that passes the filters, on all pages, in list order.</summary>
         public IReadOnlyList<EmailItem> AllEmailsForBatch => _filtered;
 
-        public int PageCount => Math.Max(1, (_filtered.Count + PageSize - 1) / PageSize);
+        private int PageCount => Math.Max(1, (_filtered.Count + PageSize - 1) / PageSize);
 
         public string PageText => _filtered.Count == 0
             ? "0 of 0"
@@ -140,8 +140,6 @@ namespace MboxToPDF.ViewModels
                 : query.OrderByDescending(e => e.Date).ThenBy(e => e.MessageIndex);
 
             _filtered = query.ToList();
-            OnPropertyChanged(nameof(AllEmailsForBatch));
-            OnPropertyChanged(nameof(PageCount));
             ShowPage(0, force: true);
         }
 
