@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace MboxToPDF.Models
 {
     public class PdfConversionResult
