@@ -83,9 +83,9 @@ namespace MboxToPDF.ViewModels
         public bool IsBatchRunning
         {
             get => _isBatchRunning;
-            // OutputSettings is updated only when the value really changes, which keeps its
-            // Stop/Convert state in line with this flag.
-            set { if (SetProperty(ref _isBatchRunning, value)) OutputSettings.IsBatchRunning = value; }
+            // OutputSettings and the page's Stop (CancelBatchCommand) are refreshed only when the
+            // value really changes, which keeps their Stop/Convert state in line with this flag.
+            set { if (SetProperty(ref _isBatchRunning, value)) { OutputSettings.IsBatchRunning = value; CancelBatchCommand.RaiseCanExecuteChanged(); } }
         }
 
         private string _batchStatus = string.Empty;
