@@ -221,6 +221,11 @@ namespace MboxToPDF.ViewModels
 
             if (!reloaded) return;
 
+            // The rest of the batch goes where the checkpoint says the batch started: the folder
+            // that holds its OutRoot(), under its naming format.
+            Convert.OutputSettings.SavePath     = System.IO.Path.GetDirectoryName(cp.OutputFolder);
+            Convert.OutputSettings.NamingFormat = cp.NamingFormat;
+
             // Passing the checkpoint lets the conversion continue from its recorded progress
             // instead of starting over.
             await Convert.ConvertAllEmailsAsync(resumeFrom: cp);
