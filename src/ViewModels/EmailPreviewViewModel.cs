@@ -233,10 +233,13 @@ namespace MboxToPDF.ViewModels
 
             // If the chosen target is the existing PDF file (compared case-insensitively, as
             // Windows paths are), nothing is written and the file is just opened. Otherwise the
-            // bytes are written, which needs _currentPdfBytes even when only a path was set.
+            // bytes are written, or the existing file copied when only a path was set.
             if (!string.Equals(saveDialog.FileName, _currentPdfPath, StringComparison.OrdinalIgnoreCase))
             {
-                File.WriteAllBytes(saveDialog.FileName, _currentPdfBytes!);
+                if (_currentPdfBytes is { Length: > 0 })
+                    File.WriteAllBytes(saveDialog.FileName, _currentPdfBytes);
+                else
+                    File.Copy(_currentPdfPath!, saveDialog.FileName, true);
             }
 
             OpenFile(saveDialog.FileName);
