@@ -161,8 +161,8 @@ namespace MboxToPDF.ViewModels
         }
 
         /// <summary>
-        /// async void so it can be started from the constructor; exceptions thrown after an await
-        /// are not observed by any caller.
+        /// async void so it can be started from the constructor; no caller observes its exceptions,
+        /// so a failed reload is caught and shown here.
         /// </summary>
         private async void ResumeCheckpointAsync(ConversionCheckpoint cp)
         {
@@ -212,6 +212,10 @@ namespace MboxToPDF.ViewModels
                     // and the resume is skipped.
                     reloaded = true;
                 });
+            }
+            catch (Exception ex)
+            {
+                RunOnUiThread(() => AppDialog.ShowError("Could not reload MBOX:\n" + ex.Message, "Error"));
             }
             finally
             {
