@@ -295,20 +295,29 @@ namespace MboxToPDF.Views.Controls
 
         /// <summary>
         /// A null subject or sender is copied as empty text; the clipboard can throw if another
-        /// process holds it.
+        /// process holds it, and then the user is told the copy did not happen.
         /// </summary>
         private void CopySubject_Click(object sender, RoutedEventArgs e)
         {
             var vm = this.DataContext as EmailPreviewViewModel;
             if (vm != null && vm.CurrentEmail != null)
-                System.Windows.Clipboard.SetText(vm.CurrentEmail.Subject ?? string.Empty);
+                CopyText(vm.CurrentEmail.Subject ?? string.Empty);
         }
 
         private void CopySender_Click(object sender, RoutedEventArgs e)
         {
             var vm = this.DataContext as EmailPreviewViewModel;
             if (vm != null && vm.CurrentEmail != null)
-                System.Windows.Clipboard.SetText(vm.CurrentEmail.From ?? string.Empty);
+                CopyText(vm.CurrentEmail.From ?? string.Empty);
+        }
+
+        private static void CopyText(string text)
+        {
+            try { System.Windows.Clipboard.SetText(text); }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                MboxToPDF.Views.Dialogs.AppDialog.ShowWarning("The clipboard is in use by another program. Please try again.", "Copy");
+            }
         }
     }
 }
