@@ -127,6 +127,7 @@ namespace MboxToPDF.Services {
             cp.NamingFormat = ExtractString(json, "NamingFormat");
             cp.TotalEmails = int.TryParse(ExtractRaw(json, "TotalEmails"), out var tot) ? tot : 0;
             if (DateTime.TryParse(ExtractString(json, "StartedAt"), out var sa)) cp.StartedAt = sa;
+            if (DateTime.TryParse(ExtractString(json, "CompletedAt"), out var ca)) cp.CompletedAt = ca;
             if (Enum.TryParse<CheckpointStatus>(ExtractString(json, "Status"), out var st)) cp.Status = st;
             cp.Succeeded = ExtractIntStringDict(json, "Succeeded");
             cp.Failed = ExtractIntStringDict(json, "Failed");
@@ -183,9 +184,10 @@ namespace MboxToPDF.Services {
         }
 
         /// <summary>
-        /// Reads from the opening brace to the first closing brace. Entries whose key is not an
-        /// integer are dropped. The value is rejoined after the first colon so Windows paths
-        /// survive; "3": "C:\\out\\a.pdf" gives 3 → C:\out\a.pdf.
+        /// Reads from the opening brace to the closing brace on its own line, so a brace inside a
+        /// value does not end it. Entries whose key is not an integer are dropped. The value is
+        /// rejoined after the first colon so Windows paths survive; "3": "C:\\out\\a.pdf" gives
+        /// 3 → C:\out\a.pdf.
         /// </summary>
         private static Dictionary<int, string> ExtractIntStringDict(string json, string key) {
             var d = new Dictionary<int, string>();
@@ -193,7 +195,7 @@ namespace MboxToPDF.Services {
             int si = json.IndexOf(pat, StringComparison.Ordinal);
             if (si < 0) return d;
             si += pat.Length;
-            int ei = json.IndexOf('}', si);
+            int ei = json.IndexOf("\n  }", si, StringComparison.Ordinal);
             if (ei < 0) return d;
             foreach (var line in json.Substring(si, ei - si).Split('\n')) {
                 var t = line.Trim().TrimEnd(',');
