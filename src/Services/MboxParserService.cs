@@ -521,10 +521,11 @@ namespace MboxToPDF.Services
             // Tags become spaces, so adjacent words in separate elements do not run together.
             return HtmlTagRegex.Replace(html, " ")
                 .Replace("&nbsp;", " ")
-                .Replace("&amp;", "&")
                 .Replace("&lt;", "<")
                 .Replace("&gt;", ">")
                 .Replace("&quot;", "\"")
+                // Last, so an escaped entity such as &amp;lt; stays "&lt;" as written.
+                .Replace("&amp;", "&")
                 .Trim();
         }
 
