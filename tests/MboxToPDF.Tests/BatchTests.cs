@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Job 6: the batch loads the marked bodies in one pass and records its progress to resume.</summary>
+    /// <summary>The batch loads the marked bodies in one pass and records its progress to resume.</summary>
     public class BatchTests
     {
         [Fact]

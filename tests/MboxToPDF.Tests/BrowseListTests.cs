@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Job 2: folder, date and search filters, order, pages, navigation and marking.</summary>
+    /// <summary>Folder, date and search filters, order, pages, navigation and marking.</summary>
     public class BrowseListTests
     {
         private static List<EmailItem> LoadNumbered(int count)
@@ -81,7 +81,7 @@ namespace MboxToPDF.Tests
             list.WirePreviewNavigation(preview);
             list.LoadEmails(emails);
 
-            Assert.Equal($"1–50 of 55", list.PageText);
+            Assert.Equal("1–50 of 55", list.PageText);
             Assert.Equal("Mail 55", list.PagedEmails[0].Subject);
             Assert.False(list.PreviousPageCommand.CanExecute(null));
 

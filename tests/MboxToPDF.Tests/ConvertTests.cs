@@ -11,7 +11,7 @@ using PigDocument = UglyToad.PdfPig.PdfDocument;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Jobs 5 to 7: one message, a batch and a merge to PDF, through the service as MainViewModel composes it.</summary>
+    /// <summary>One message, a batch and a merge to PDF, through the service as MainViewModel composes it.</summary>
     public class ConvertTests
     {
         private static readonly PdfConverterService Service = new PdfConverterService(

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Job 8: the log's filter, counts, export and clear.</summary>
+    /// <summary>The log's filter, counts, export and clear.</summary>
     public class LogsTests
     {
         [Fact]

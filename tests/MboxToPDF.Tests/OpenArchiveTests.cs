@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Job 1: an archive is scanned into messages, folders and counts that reach the sidebar.</summary>
+    /// <summary>An archive is scanned into messages, folders and counts that reach the sidebar.</summary>
     public class OpenArchiveTests
     {
         [Fact]

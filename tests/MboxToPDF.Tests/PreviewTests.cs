@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MboxToPDF.Tests
 {
-    /// <summary>Jobs 3 and 4: a message's body, headers and attachments, and the attachment previews.</summary>
+    /// <summary>A message's body, headers and attachments, and the attachment previews.</summary>
     public class PreviewTests
     {
         [Fact]
