@@ -179,13 +179,10 @@ namespace MboxToPDF.ViewModels
 
             CurrentPage = NavigationTarget.Convert;
             Convert.SetLoadingState(true, "Reloading MBOX for resume…");
-            IProgress<ParseProgress> mboxProg;
-            ParseResult parseResult;
             bool reloaded = false;
             try
             {
-                mboxProg = CreateMboxParseProgress();
-                parseResult = await _parser.ParseAsync(cp.MboxFilePath, mboxProg);
+                var parseResult = await _parser.ParseAsync(cp.MboxFilePath, CreateMboxParseProgress());
                 // Parsing may complete off the UI thread; list and sidebar updates must run on the
                 // dispatcher.
                 RunOnUiThread(() =>
@@ -273,12 +270,9 @@ namespace MboxToPDF.ViewModels
             CurrentPage = NavigationTarget.Convert;
             // Points conversion at the new file before parsing so later commands use this path.
             Convert.SetupServices(_parser, _pdfService, _checkpoint, filePath, Logs);
-            IProgress<ParseProgress> mboxProg;
-            ParseResult result;
             try
             {
-                mboxProg = CreateMboxParseProgress();
-                result = await _parser.ParseAsync(filePath, mboxProg);
+                var result = await _parser.ParseAsync(filePath, CreateMboxParseProgress());
                 RunOnUiThread(() =>
                 {
                     if (!result.Success)
@@ -454,8 +448,7 @@ namespace MboxToPDF.ViewModels
         {
             if (action == null)
                 return;
-            var app = Application.Current;
-            var d = app?.Dispatcher;
+            var d = Application.Current?.Dispatcher;
             // Runs inline when there is no dispatcher or already on its thread; otherwise blocks
             // until the dispatcher has run the action.
             if (d == null || d.CheckAccess())

@@ -26,8 +26,7 @@ namespace MboxToPDF.Views.Controls
             var vm = GetViewModel(lb);
             if (vm == null) return;
 
-            EmailItem email;
-            if (!TryGetEmailItem(e.OriginalSource, out email)) return;
+            if (!TryGetEmailItem(e.OriginalSource, out var email)) return;
 
             // This checks the modifier state at click time, not in the event args; a Shift and
             // Ctrl combination still counts as shift.

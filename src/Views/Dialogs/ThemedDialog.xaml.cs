@@ -169,10 +169,9 @@ public partial class ThemedDialog : Window
         };
 
         // The click handler assigns this result before closing the dialog.
-        var capture = result;
         btn.Click += (_, __) =>
         {
-            Result       = capture;
+            Result       = result;
             // Setting DialogResult ends ShowDialog; Result carries which button was chosen.
             DialogResult = true;
             Close();
