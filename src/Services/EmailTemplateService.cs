@@ -32,7 +32,7 @@ namespace MboxToPDF.Services
         }
 
         private static string HtmlEncode(string s)
-            => string.IsNullOrEmpty(s) ? "" : System.Net.WebUtility.HtmlEncode(s);
+            => string.IsNullOrEmpty(s) ? "" : WebUtility.HtmlEncode(s);
 
         /// <summary>
         /// Each placeholder appears once. The .body rules keep long words from overflowing the

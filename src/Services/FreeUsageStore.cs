@@ -41,7 +41,7 @@ namespace MboxToPDF.Services {
             // Keyed by MD5 of the trimmed, lowercased path, as 32 uppercase hex digits. Paths that
             // differ only in case share one count, while moving or renaming the archive starts
             // again at 0.
-            using var md5 = System.Security.Cryptography.MD5.Create();
+            using var md5 = MD5.Create();
             return BitConverter
                 .ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(path.ToLowerInvariant().Trim())))
                 .Replace("-", string.Empty);

@@ -171,7 +171,7 @@ namespace MboxToPDF.ViewModels
         {
             // The cancel toast is sent through the dispatcher, because it can be called from a
             // continuation that is not on the UI thread.
-            System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 CancelToastMessage = message;
                 CancelToastVisible = true;

@@ -142,7 +142,7 @@ namespace MboxToPDF.ViewModels
 
                 var answer = AppDialog.Confirm(
                     "An interrupted batch conversion was found.\n\n" +
-                    "File   : " + System.IO.Path.GetFileName(checkpoint.MboxFilePath) + "\n" +
+                    "File   : " + Path.GetFileName(checkpoint.MboxFilePath) + "\n" +
                     "Started: " + checkpoint.StartedAt.ToString("g") + "\n" +
                     "Done   : " + checkpoint.Succeeded.Count + " / " + checkpoint.TotalEmails + " emails\n\n" +
                     "Would you like to resume it now?",
@@ -168,7 +168,7 @@ namespace MboxToPDF.ViewModels
         {
             // A checkpoint whose source file is gone can never be resumed, so it is deleted rather
             // than kept.
-            if (!System.IO.File.Exists(cp.MboxFilePath))
+            if (!File.Exists(cp.MboxFilePath))
             {
                 AppDialog.ShowWarning(
                     "Cannot resume: the original MBOX file no longer exists.\n" + cp.MboxFilePath,
@@ -224,7 +224,7 @@ namespace MboxToPDF.ViewModels
 
             // The rest of the batch goes where the checkpoint says the batch started: the folder
             // that holds its OutRoot(), under its naming format.
-            Convert.OutputSettings.SavePath     = System.IO.Path.GetDirectoryName(cp.OutputFolder);
+            Convert.OutputSettings.SavePath     = Path.GetDirectoryName(cp.OutputFolder);
             Convert.OutputSettings.NamingFormat = cp.NamingFormat;
 
             // Passing the checkpoint lets the conversion continue from its recorded progress
@@ -266,7 +266,7 @@ namespace MboxToPDF.ViewModels
             _currentMboxPath = filePath;
             _isLoadingFile = true;
             Sidebar.ResetCounts();
-            Convert.SetLoadingState(true, "Opening " + System.IO.Path.GetFileName(filePath) + "…");
+            Convert.SetLoadingState(true, "Opening " + Path.GetFileName(filePath) + "…");
             CurrentPage = NavigationTarget.Convert;
             // Points conversion at the new file before parsing so later commands use this path.
             Convert.SetupServices(_parser, _pdfService, _checkpoint, filePath, Logs);
@@ -348,7 +348,7 @@ namespace MboxToPDF.ViewModels
                 return false;
 
             // Lower-cased without the dot, so "Inbox.MBOX" matches "mbox".
-            var ext = System.IO.Path.GetExtension(filePath).TrimStart('.').ToLowerInvariant();
+            var ext = Path.GetExtension(filePath).TrimStart('.').ToLowerInvariant();
             if (string.IsNullOrEmpty(ext))
                 return false;
 
@@ -361,7 +361,7 @@ namespace MboxToPDF.ViewModels
                     return false;
             }
 
-            var name = System.IO.Path.GetFileName(filePath);
+            var name = Path.GetFileName(filePath);
             var what = DescribeUnsupportedExtension(ext);
             message =
                 "You selected:\n\n" + name + "\n\n" +

@@ -313,7 +313,7 @@ namespace MboxToPDF.Views.Controls
 
         private static void CopyText(string text)
         {
-            try { System.Windows.Clipboard.SetText(text); }
+            try { Clipboard.SetText(text); }
             catch (System.Runtime.InteropServices.ExternalException)
             {
                 MboxToPDF.Views.Dialogs.AppDialog.ShowWarning("The clipboard is in use by another program. Please try again.", "Copy");
