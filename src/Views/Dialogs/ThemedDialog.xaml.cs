@@ -2,12 +2,6 @@ using MaterialDesignThemes.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfThickness = System.Windows.Thickness;
 
 namespace MboxToPDF.Views.Dialogs;
 
@@ -59,16 +53,16 @@ public partial class ThemedDialog : Window
     // Red/crimson tint applied to the title bar and footer.
     private void ApplyErrorChrome()
     {
-        var bgRed  = (WpfColor)WpfColorConverter.ConvertFromString("#FEE2E2")!; // red-50
-        var border = (WpfColor)WpfColorConverter.ConvertFromString("#FECACA")!; // red-200
-        var footer = (WpfColor)WpfColorConverter.ConvertFromString("#FEF2F2")!; // red-50 very light
-        var redText = (WpfColor)WpfColorConverter.ConvertFromString("#991B1B")!; // red-800
+        var bgRed  = (Color)ColorConverter.ConvertFromString("#FEE2E2")!; // red-50
+        var border = (Color)ColorConverter.ConvertFromString("#FECACA")!; // red-200
+        var footer = (Color)ColorConverter.ConvertFromString("#FEF2F2")!; // red-50 very light
+        var redText = (Color)ColorConverter.ConvertFromString("#991B1B")!; // red-800
 
-        TitleBarBorder.Background      = new WpfSolidColorBrush(bgRed);
-        TitleText.Foreground           = new WpfSolidColorBrush(redText);
-        DialogFooterBorder.Background  = new WpfSolidColorBrush(footer);
-        DialogCard.BorderBrush         = new WpfSolidColorBrush(border);
-        DialogCard.BorderThickness     = new WpfThickness(1.5);
+        TitleBarBorder.Background      = new SolidColorBrush(bgRed);
+        TitleText.Foreground           = new SolidColorBrush(redText);
+        DialogFooterBorder.Background  = new SolidColorBrush(footer);
+        DialogCard.BorderBrush         = new SolidColorBrush(border);
+        DialogCard.BorderThickness     = new Thickness(1.5);
     }
 
     /// <summary>
@@ -82,26 +76,26 @@ public partial class ThemedDialog : Window
             case MessageBoxImage.Error:
                 IconKind      = PackIconKind.CloseCircleOutline;
                 IconMark.Kind = PackIconKind.CloseCircleOutline;
-                IconMark.Foreground = new WpfSolidColorBrush(
-                    (WpfColor)WpfColorConverter.ConvertFromString("#EF4444")!);
+                IconMark.Foreground = new SolidColorBrush(
+                    (Color)ColorConverter.ConvertFromString("#EF4444")!);
                 break;
             case MessageBoxImage.Warning:
                 IconKind      = PackIconKind.Alert;
                 IconMark.Kind = PackIconKind.Alert;
-                IconMark.Foreground = new WpfSolidColorBrush(
-                    (WpfColor)WpfColorConverter.ConvertFromString("#F59E0B")!);
+                IconMark.Foreground = new SolidColorBrush(
+                    (Color)ColorConverter.ConvertFromString("#F59E0B")!);
                 break;
             case MessageBoxImage.Question:
                 IconKind      = PackIconKind.HelpCircleOutline;
                 IconMark.Kind = PackIconKind.HelpCircleOutline;
-                IconMark.Foreground = new WpfSolidColorBrush(
-                    (WpfColor)WpfColorConverter.ConvertFromString("#2563EB")!);
+                IconMark.Foreground = new SolidColorBrush(
+                    (Color)ColorConverter.ConvertFromString("#2563EB")!);
                 break;
             default:
                 IconKind      = PackIconKind.InformationOutline;
                 IconMark.Kind = PackIconKind.InformationOutline;
-                IconMark.Foreground = new WpfSolidColorBrush(
-                    (WpfColor)WpfColorConverter.ConvertFromString("#2563EB")!);
+                IconMark.Foreground = new SolidColorBrush(
+                    (Color)ColorConverter.ConvertFromString("#2563EB")!);
                 break;
         }
     }
@@ -138,7 +132,7 @@ public partial class ThemedDialog : Window
         // The error-dialog primary button uses a fixed red instead of the theme's primary brush.
         if (isPrimary && _errorChrome)
         {
-            bg     = new WpfSolidColorBrush((WpfColor)WpfColorConverter.ConvertFromString("#DC2626")!); // red-600
+            bg     = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#DC2626")!); // red-600
             border = bg;
         }
         else if (isPrimary)
@@ -150,18 +144,18 @@ public partial class ThemedDialog : Window
         }
         else
         {
-            bg     = WpfBrushes.Transparent;
+            bg     = Brushes.Transparent;
             border = (Brush)Application.Current.Resources["BorderBrush"];
         }
 
-        var btn = new WpfButton
+        var btn = new Button
         {
             Content    = label,
-            Margin     = new WpfThickness(8, 0, 0, 0),
+            Margin     = new Thickness(8, 0, 0, 0),
             Style      = (Style)FindResource("DialogButtonStyle"),
-            Background = isPrimary ? bg : WpfBrushes.Transparent,
+            Background = isPrimary ? bg : Brushes.Transparent,
             Foreground = isPrimary
-                            ? WpfBrushes.White
+                            ? Brushes.White
                             : (Brush)Application.Current.Resources["TextPrimaryBrush"],
             BorderBrush = isPrimary
                             ? border
